@@ -764,7 +764,7 @@ QueryExpression query, CrmService oService, MetadataService oMetadata)
             //Retrieve the Activity ID that was set as Completed
             foreach (BusinessEntity oEntity in bec.BusinessEntities)
             {
-                incidentresolution row = (incidentresolution)oEntity;
+                activitypointer row = (activitypointer)oEntity;
                 activityId = row.activityid.Value.ToString();
                 break;
             }

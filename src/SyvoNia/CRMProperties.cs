@@ -5,6 +5,7 @@ using System.Data;
 using System.Xml;
 using System.IO;
 using System.Collections;
+using PropertyCollection = Microsoft.Crm.Sdk.PropertyCollection;
 
 namespace SyvoNia
 {

@@ -39,7 +39,7 @@ namespace SyvoNia
                 if (i != 0 && (i % 50000) == 0)
                 {
                     //New filename to check and create the file acc. to
-                    strFileName = p_CurrFileName + SystemConstants.const_strFilePathDelimiter;
+                    strFileName = p_CurrFileName + "_";
                     strFileName += iCounter.ToString();
 
                     //Incrementing the Counter
