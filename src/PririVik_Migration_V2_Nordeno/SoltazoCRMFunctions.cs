@@ -844,25 +844,25 @@ QueryExpression query, CrmService oService, MetadataService oMetadata)
             for (int iCount = 0; iCount < dtEntityattribute1.Rows.Count; iCount++)
             {
                 // This column has to be added irrespective of an entity type 
-                entityDataTable.Columns.Add(dtEntityattribute1.Rows[iCount]["AttributeType"].ToString());
+                entityDataTable.Columns.Add(dtEntityattribute1.Rows[iCount]["logical_name"].ToString());
 
                 // If the type is multi-select, create additional colum that will hold the text values
-                if (dtEntityattribute1.Rows[iCount]["AttributeType"].ToString().ToLower() == "multiselectpicklist")
+                if (dtEntityattribute1.Rows[iCount]["type"].ToString().ToLower() == "multiselectpicklist")
                 {
-                    entityDataTable.Columns.Add(dtEntityattribute1.Rows[iCount]["AttributeType"].ToString() + "_text");
+                    entityDataTable.Columns.Add(dtEntityattribute1.Rows[iCount]["logical_name"].ToString() + "_text");
 
                     // The value column is only added when the entity has no attribute of that name
-                    DataRow[] existingRows = dtEntityattribute1.Select("AttributeType = '" + dtEntityattribute1.Rows[iCount]["AttributeType"].ToString() + "_value'");
+                    DataRow[] existingRows = dtEntityattribute1.Select("logical_name = '" + dtEntityattribute1.Rows[iCount]["logical_name"].ToString() + "_value'");
                     if (existingRows.Length == 0)
                     {
-                        entityDataTable.Columns.Add(dtEntityattribute1.Rows[iCount]["AttributeType"].ToString() + "_value");
+                        entityDataTable.Columns.Add(dtEntityattribute1.Rows[iCount]["logical_name"].ToString() + "_value");
                     }
                 }
                 // A lookup gets two additional columns for the text and the value that the crm id represents
-                if (dtEntityattribute1.Rows[iCount]["AttributeType"].ToString().ToLower() == "lookup")
+                if (dtEntityattribute1.Rows[iCount]["type"].ToString().ToLower() == "lookup" || dtEntityattribute1.Rows[iCount]["type"].ToString().ToLower() == "customer")
                 {
-                    entityDataTable.Columns.Add(dtEntityattribute1.Rows[iCount]["AttributeType"].ToString() + "_text");
-                    entityDataTable.Columns.Add(dtEntityattribute1.Rows[iCount]["AttributeType"].ToString() + "_value");
+                    entityDataTable.Columns.Add(dtEntityattribute1.Rows[iCount]["logical_name"].ToString() + "_name");
+                    entityDataTable.Columns.Add(dtEntityattribute1.Rows[iCount]["logical_name"].ToString() + "_type");
                 }
             }
             return entityDataTable;
