@@ -430,7 +430,7 @@ namespace SyvoNia
             int cntValCollection = response.BusinessEntityCollection.BusinessEntities.Count;
             for (int i = 0; i < cntValCollection; i++)
             {
-                dt = prepareDataTablefromBEC("", response.BusinessEntityCollection, dt, oMetaData);
+                dt = prepareDataTablefromBEC("systemuser", response.BusinessEntityCollection, dt, oMetaData);
                 break;
             }
             return dt;
