@@ -57,7 +57,7 @@ namespace CrmStandIn
             ServerUrl = serverUrl;
         }
 
-        #region Records
+        #region Records and messages
 
         internal Response Execute(Request request)
         {
@@ -79,8 +79,95 @@ namespace CrmStandIn
                     return new RetrieveMultipleResponse { BusinessEntityCollection = RetrieveMultiple(r.Query) };
                 case PublishAllXmlRequest r:
                     return new PublishAllXmlResponse();
+                case DisassociateEntitiesRequest r:
+                    foreach (Guid id in Related(r).ToList()) records.Remove(id);
+                    break;
+                case AssociateEntitiesRequest r:
+                    Create(new DynamicEntity { Name = r.RelationshipName, Properties = { Reference(r.Moniker1), Reference(r.Moniker2) } });
+                    break;
+                case AssignRequest r:
+                    Stored("task", r.Target.EntityId).Properties.Add(new OwnerProperty
+                    {
+                        Name = "ownerid", Value = new Owner { type = r.Assignee.Type == SecurityPrincipalType.Team ? "team" : "systemuser", Value = r.Assignee.PrincipalId }
+                    });
+                    return new AssignResponse();
+                case SetStateDynamicEntityRequest r:
+                    SetState(Stored(r.Entity.Name, r.Entity.Id), r.State, r.Status);
+                    return new SetStateDynamicEntityResponse();
+                case SetStateIncidentRequest r:
+                    SetState(Stored("incident", r.EntityId), r.IncidentState.ToString(), r.IncidentStatus);
+                    break;
+                case CloseIncidentRequest r:
+                    Close(r.IncidentResolution, r.IncidentResolution.incidentid, "Resolved", r.Status);
+                    return new CloseIncidentResponse();
+                case WinOpportunityRequest r:
+                    Close(r.OpportunityClose, r.OpportunityClose.opportunityid, "Won", r.Status);
+                    break;
+                case CloseQuoteRequest r:
+                    Close(r.QuoteClose, r.QuoteClose.quoteid, "Closed", r.Status);
+                    break;
+                case WinQuoteRequest r:
+                    Close(r.QuoteClose, r.QuoteClose.quoteid, "Won", r.Status);
+                    break;
+                case CancelSalesOrderRequest r:
+                    Close(r.OrderClose, r.OrderClose.salesorderid, "Canceled", r.Status);
+                    break;
+                case LockInvoicePricingRequest r:
+                    Stored("invoice", r.InvoiceId).Properties.Add(new CrmBooleanProperty { Name = "ispricelocked", Value = new CrmBoolean(true) });
+                    return new LockInvoicePricingResponse();
+                case CancelContractRequest r:
+                    DynamicEntity contract = Stored("contract", r.ContractId);
+                    SetState(contract, "Canceled", r.Status);
+                    contract.Properties.Add(new CrmDateTimeProperty { Name = "cancelon", Value = r.CancelDate });
+                    break;
+                case RenewContractRequest r:
+                    DynamicEntity renewed = new DynamicEntity { Name = "contract" };
+                    foreach (Property p in Stored("contract", r.ContractId).Properties.Where(p => !(p is KeyProperty))) renewed.Properties.Add(p);
+                    renewed.Properties.Add(new LookupProperty { Name = "originatingcontract", Value = new Lookup("contract", r.ContractId) });
+                    return new RenewContractResponse { BusinessEntity = Copy(records[Create(renewed)], new AllColumns()) };
+                case WhoAmIRequest r:
+                    return new WhoAmIResponse { UserId = UserId, BusinessUnitId = BusinessUnitId, OrganizationId = OrganizationId };
+                case ResolveEmailAddressRequest r:
+                    string[] addresses = r.EmailAddresses.Split(';').Select(a => a.Trim()).ToArray();
+                    return new ResolveEmailAddressResponse
+                    {
+                        Entities = records.Values.Where(x => r.ObjectTypeCodes.Any(c => c < typeCodes.Length && typeCodes[c] == x.Name)
+                            && addresses.Any(a => Equal(x, "emailaddress1", a))).Select(x => Copy(x, new AllColumns())).ToArray()
+                    };
+                case RetrieveMembersTeamRequest r:
+                    BusinessEntityCollection members = new BusinessEntityCollection();
+                    members.BusinessEntities.AddRange(Associated("team", r.EntityId, "systemuser").Select(u => Copy(Stored("systemuser", u), r.MemberColumnSet)));
+                    return new RetrieveMembersTeamResponse { BusinessEntityCollection = members };
+                case RetrievePrincipalAccessRequest r:
+                    OwnerProperty owner = Stored(r.Target.EntityName, r.Target.EntityId).Properties["ownerid"] as OwnerProperty;
+                    return new RetrievePrincipalAccessResponse
+                    {
+                        AccessRights = owner == null || owner.Value.Value != r.Principal.PrincipalId ? AccessRights.None
+                            : AccessRights.ReadAccess | AccessRights.WriteAccess | AccessRights.AppendAccess | AccessRights.AppendToAccess
+                            | AccessRights.CreateAccess | AccessRights.DeleteAccess | AccessRights.ShareAccess | AccessRights.AssignAccess
+                    };
+                case RetrieveUserPrivilegesRequest r:
+                    List<Guid> roles = Associated("systemuser", r.UserId, "role");
+                    return new RetrieveUserPrivilegesResponse
+                    {
+                        RolePrivileges = records.Values.Where(x => x.Name == "roleprivileges" && roles.Any(role => Equal(x, "roleid", role)))
+                            .Select(x => new RolePrivilege { PrivilegeId = new Guid(Text(x, "privilegeid")), Depth = (PrivilegeDepth)int.Parse(Text(x, "privilegedepthmask")) })
+                            .ToArray()
+                    };
+                case RetrieveUserSettingsSystemUserRequest r:
+                    DynamicEntity settings = records.Values.FirstOrDefault(x => x.Name == "usersettings" && Equal(x, "systemuserid", r.EntityId));
+                    if (settings == null) throw new InvalidOperationException("No usersettings for the systemuser " + r.EntityId);
+                    return new RetrieveUserSettingsSystemUserResponse { BusinessEntity = Copy(settings, r.ColumnSet) };
+                case RollupRequest r:
+                    Guid target = r.Target.EntityId;
+                    Stored(r.Target.EntityName, target);
+                    return new RollupResponse
+                    {
+                        BusinessEntityCollection = Collection(Find(r.Target.Query).Where(x => x.Properties.Any(p =>
+                            (p is LookupProperty || p is CustomerProperty || p is OwnerProperty) && ((CrmReference)ValueOf(p)).Value == target)), r.Target.Query)
+                    };
                 default:
-                    return ExecuteMessage(request);
+                    throw new NotSupportedException(request.GetType().Name);
             }
             return new Response();
         }
@@ -265,108 +352,7 @@ namespace CrmStandIn
             return result;
         }
 
-        #endregion
-
-        #region Messages
-
         private static readonly string[] typeCodes = { null, "account", "contact", null, "lead", null, null, null, "systemuser" };
-
-        private Response ExecuteMessage(Request request)
-        {
-            switch (request)
-            {
-                case DisassociateEntitiesRequest r:
-                    foreach (Guid id in Related(r).ToList()) records.Remove(id);
-                    break;
-                case AssociateEntitiesRequest r:
-                    Create(new DynamicEntity { Name = r.RelationshipName, Properties = { Reference(r.Moniker1), Reference(r.Moniker2) } });
-                    break;
-                case AssignRequest r:
-                    Stored("task", r.Target.EntityId).Properties.Add(new OwnerProperty
-                    {
-                        Name = "ownerid", Value = new Owner { type = r.Assignee.Type == SecurityPrincipalType.Team ? "team" : "systemuser", Value = r.Assignee.PrincipalId }
-                    });
-                    return new AssignResponse();
-                case SetStateDynamicEntityRequest r:
-                    SetState(Stored(r.Entity.Name, r.Entity.Id), r.State, r.Status);
-                    return new SetStateDynamicEntityResponse();
-                case SetStateIncidentRequest r:
-                    SetState(Stored("incident", r.EntityId), r.IncidentState.ToString(), r.IncidentStatus);
-                    break;
-                case CloseIncidentRequest r:
-                    Close(r.IncidentResolution, r.IncidentResolution.incidentid, "Resolved", r.Status);
-                    return new CloseIncidentResponse();
-                case WinOpportunityRequest r:
-                    Close(r.OpportunityClose, r.OpportunityClose.opportunityid, "Won", r.Status);
-                    break;
-                case CloseQuoteRequest r:
-                    Close(r.QuoteClose, r.QuoteClose.quoteid, "Closed", r.Status);
-                    break;
-                case WinQuoteRequest r:
-                    Close(r.QuoteClose, r.QuoteClose.quoteid, "Won", r.Status);
-                    break;
-                case CancelSalesOrderRequest r:
-                    Close(r.OrderClose, r.OrderClose.salesorderid, "Canceled", r.Status);
-                    break;
-                case LockInvoicePricingRequest r:
-                    Stored("invoice", r.InvoiceId).Properties.Add(new CrmBooleanProperty { Name = "ispricelocked", Value = new CrmBoolean(true) });
-                    return new LockInvoicePricingResponse();
-                case CancelContractRequest r:
-                    DynamicEntity contract = Stored("contract", r.ContractId);
-                    SetState(contract, "Canceled", r.Status);
-                    contract.Properties.Add(new CrmDateTimeProperty { Name = "cancelon", Value = r.CancelDate });
-                    break;
-                case RenewContractRequest r:
-                    DynamicEntity renewed = new DynamicEntity { Name = "contract" };
-                    foreach (Property p in Stored("contract", r.ContractId).Properties.Where(p => !(p is KeyProperty))) renewed.Properties.Add(p);
-                    renewed.Properties.Add(new LookupProperty { Name = "originatingcontract", Value = new Lookup("contract", r.ContractId) });
-                    return new RenewContractResponse { BusinessEntity = Copy(records[Create(renewed)], new AllColumns()) };
-                case WhoAmIRequest r:
-                    return new WhoAmIResponse { UserId = UserId, BusinessUnitId = BusinessUnitId, OrganizationId = OrganizationId };
-                case ResolveEmailAddressRequest r:
-                    string[] addresses = r.EmailAddresses.Split(';').Select(a => a.Trim()).ToArray();
-                    return new ResolveEmailAddressResponse
-                    {
-                        Entities = records.Values.Where(x => r.ObjectTypeCodes.Any(c => c < typeCodes.Length && typeCodes[c] == x.Name)
-                            && addresses.Any(a => Equal(x, "emailaddress1", a))).Select(x => Copy(x, new AllColumns())).ToArray()
-                    };
-                case RetrieveMembersTeamRequest r:
-                    BusinessEntityCollection members = new BusinessEntityCollection();
-                    members.BusinessEntities.AddRange(Associated("team", r.EntityId, "systemuser").Select(u => Copy(Stored("systemuser", u), r.MemberColumnSet)));
-                    return new RetrieveMembersTeamResponse { BusinessEntityCollection = members };
-                case RetrievePrincipalAccessRequest r:
-                    OwnerProperty owner = Stored(r.Target.EntityName, r.Target.EntityId).Properties["ownerid"] as OwnerProperty;
-                    return new RetrievePrincipalAccessResponse
-                    {
-                        AccessRights = owner == null || owner.Value.Value != r.Principal.PrincipalId ? AccessRights.None
-                            : AccessRights.ReadAccess | AccessRights.WriteAccess | AccessRights.AppendAccess | AccessRights.AppendToAccess
-                            | AccessRights.CreateAccess | AccessRights.DeleteAccess | AccessRights.ShareAccess | AccessRights.AssignAccess
-                    };
-                case RetrieveUserPrivilegesRequest r:
-                    List<Guid> roles = Associated("systemuser", r.UserId, "role");
-                    return new RetrieveUserPrivilegesResponse
-                    {
-                        RolePrivileges = records.Values.Where(x => x.Name == "roleprivileges" && roles.Any(role => Equal(x, "roleid", role)))
-                            .Select(x => new RolePrivilege { PrivilegeId = new Guid(Text(x, "privilegeid")), Depth = (PrivilegeDepth)int.Parse(Text(x, "privilegedepthmask")) })
-                            .ToArray()
-                    };
-                case RetrieveUserSettingsSystemUserRequest r:
-                    DynamicEntity settings = records.Values.FirstOrDefault(x => x.Name == "usersettings" && Equal(x, "systemuserid", r.EntityId));
-                    if (settings == null) throw new InvalidOperationException("No usersettings for the systemuser " + r.EntityId);
-                    return new RetrieveUserSettingsSystemUserResponse { BusinessEntity = Copy(settings, r.ColumnSet) };
-                case RollupRequest r:
-                    Guid target = r.Target.EntityId;
-                    Stored(r.Target.EntityName, target);
-                    return new RollupResponse
-                    {
-                        BusinessEntityCollection = Collection(Find(r.Target.Query).Where(x => x.Properties.Any(p =>
-                            (p is LookupProperty || p is CustomerProperty || p is OwnerProperty) && ((CrmReference)ValueOf(p)).Value == target)), r.Target.Query)
-                    };
-                default:
-                    throw new NotSupportedException(request.GetType().Name);
-            }
-            return new Response();
-        }
 
         // A lookup to the record a moniker names, which must exist.
         private LookupProperty Reference(Moniker moniker)
