@@ -361,7 +361,7 @@ namespace SyvoNia
 
         public static DataRow retrievePropertyValue(Property p, DataRow row)
         {
-            string pName = p.Name;
+            string pName = p == null ? null : p.Name;
             if (p != null)
             {
                 if (p.GetType().Name.ToString() == "StringProperty")
@@ -582,8 +582,8 @@ namespace SyvoNia
 
         public static String[] retrievePropertyValue(Property p)
         {
-            string pName = p.Name;
-            string tName = p.GetType().Name.ToString();
+            string pName = p == null ? null : p.Name;
+            string tName = p == null ? null : p.GetType().Name.ToString();
             String[] result = null;
             if (p != null)
             {
@@ -806,7 +806,7 @@ namespace SyvoNia
         {
             if (dynamicEntity.Properties.Contains(property.ToLower()))
             {
-                return dynamicEntity.Properties[property];
+                return dynamicEntity.Properties[property.ToLower()];
             }
             else
             {
@@ -819,7 +819,7 @@ namespace SyvoNia
         public static Property getProperty(string textToCheck, PropertyCollection properties)
         {
             if (properties.Contains(textToCheck.ToLower()))
-                return (Property)properties[textToCheck];
+                return (Property)properties[textToCheck.ToLower()];
             else
                 return null;
         }

@@ -126,10 +126,13 @@ namespace SyvoNia.Tests
             Property name = CRMProperties.CreateCrmStringProperty("name", "Contoso");
             entity.Properties.Add(name);
 
-            Assert.Same(name, CRMProperties.getDynamicEntityProperty(entity, "name"));
+            Assert.Same(name, CRMProperties.getDynamicEntityProperty(entity, "Name"));
             Assert.Null(CRMProperties.getDynamicEntityProperty(entity, "city"));
-            Assert.Same(name, CRMProperties.getProperty("name", entity.Properties));
+            Assert.Same(name, CRMProperties.getProperty("Name", entity.Properties));
             Assert.Null(CRMProperties.getProperty("city", entity.Properties));
+            DataRow row = new DataTable().NewRow();
+            Assert.Same(row, CRMProperties.retrievePropertyValue(CRMProperties.getProperty("city", entity.Properties), row));
+            Assert.Null(CRMProperties.retrievePropertyValue(CRMProperties.getProperty("city", entity.Properties)));
             Assert.Same(name, CRMProperties.getProperty("name", new[] { name }));
             Assert.Null(CRMProperties.getProperty("city", new[] { name }));
         }
