@@ -31,7 +31,7 @@ namespace SyvoNia.Tests
         [Fact]
         public void The_discovery_service_gives_the_organisation_s_services_and_null_for_an_unknown_one()
         {
-            CrmService service = SoltazoConnection.OpenCRMConnection(crm.Name.ToUpper(), Crm.Server + "/mscrmservices/2007/crmdiscoveryservice.asmx", "domain", "user", "password", 0);
+            CrmService service = SoltazoConnection.OpenCRMConnection(crm.Name.ToUpper(), Crm.Server, "domain", "user", "password", 0);
             MetadataService metadata = SoltazoConnection.OpenMetadataConnection(crm.Name, Crm.Server + "/", "domain", "user", "password", 2);
 
             Assert.Equal(new[] { CrmUrl, MetadataUrl }, new[] { service.Url, metadata.Url });

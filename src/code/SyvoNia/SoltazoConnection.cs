@@ -68,7 +68,7 @@ namespace SyvoNia
             }
             else // AD
             {
-                discoveryService.Url = serverHost + "";
+                discoveryService.Url = serverHost + "/mscrmservices/2007/ad/crmdiscoveryservice.asmx";
             }
             discoveryService.Credentials = new NetworkCredential(userName, password, userDomain);
             RetrieveOrganizationsRequest orgRqst = new RetrieveOrganizationsRequest();
@@ -141,7 +141,7 @@ namespace SyvoNia
             }
             else // AD
             {
-                discoveryService.Url = serverHost + "";
+                discoveryService.Url = serverHost + "/mscrmservices/2007/ad/crmdiscoveryservice.asmx";
             }
             discoveryService.Credentials = new NetworkCredential(userName, password, userDomain);
             RetrieveOrganizationsRequest orgRqst = new RetrieveOrganizationsRequest();
