@@ -991,6 +991,7 @@ QueryExpression query, CrmService oService, MetadataService oMetadata)
         {
             QueryExpression query = new QueryExpression();
             query.EntityName = entityname;
+            query.ColumnSet = columnSet;
             query.AddOrder(colToBeOrdered, orderType);
             query.Distinct = distinctBit;
             return query;

@@ -138,9 +138,9 @@ namespace SyvoNia.Tests
         [Fact]
         public void The_query_helpers_give_the_matching_records()
         {
-            Guid contoso = crm.Create("account", CRMProperties.CreateCrmStringProperty("name", "Contoso"), CRMProperties.CreateCrmStringProperty("city", "Oslo"));
+            crm.Create("account", CRMProperties.CreateCrmStringProperty("name", "Contoso"), CRMProperties.CreateCrmStringProperty("city", "Oslo"));
             Guid fabrikam = crm.Create("account", CRMProperties.CreateCrmStringProperty("name", "Fabrikam"), CRMProperties.CreateCrmStringProperty("city", "Oslo"));
-            Guid litware = crm.Create("account", CRMProperties.CreateCrmStringProperty("name", "Litware"), CRMProperties.CreateCrmStringProperty("city", "Bergen"));
+            crm.Create("account", CRMProperties.CreateCrmStringProperty("name", "Litware"), CRMProperties.CreateCrmStringProperty("city", "Bergen"));
             crm.Create("contact", CRMProperties.CreateCrmLookupProperty("parentcustomerid", fabrikam, "account"));
             ColumnSet names = SoltazoCRMFunctions.createColumnSet(new[] { "name" });
             ConditionExpression oslo = SoltazoCRMFunctions.createConditionExpression("city", ConditionOperator.Equal, new object[] { "oslo" });
@@ -156,9 +156,9 @@ namespace SyvoNia.Tests
             QueryExpression linked = SoltazoCRMFunctions.createQueryExpression("account", names, true);
             linked.LinkEntities.Add(SoltazoCRMFunctions.createLinkEntity("accountid", "account", "parentcustomerid", "contact"));
             Assert.Equal(new[] { "Fabrikam" }, run(linked));
-            QueryExpression ordered = SoltazoCRMFunctions.createQueryExpression("account", new AllColumns(), false, "name", OrderType.Descending);
-            Assert.Equal(new[] { litware, fabrikam, contoso }, SoltazoCRMFunctions.executeRetrieveMultipleQuery(ordered, crm.Service).BusinessEntityCollection.BusinessEntities
-                .Select(e => ((KeyProperty)((DynamicEntity)e).Properties["accountid"]).Value.Value));
+            QueryExpression ordered = SoltazoCRMFunctions.createQueryExpression("account", names, false, "name", OrderType.Descending);
+            Assert.Equal(new[] { "Litware", "Fabrikam", "Contoso" }, SoltazoCRMFunctions.executeRetrieveMultipleQuery(ordered, crm.Service).BusinessEntityCollection.BusinessEntities
+                .Select(e => ((StringProperty)((DynamicEntity)e).Properties["name"]).Value));
             Assert.Equal(3, run(SoltazoCRMFunctions.createQueryExpression("account", names)).Length);
             DynamicEntity byAttribute = (DynamicEntity)Assert.Single(crm.Service.RetrieveMultiple(
                 SoltazoCRMFunctions.createQueryByAttribute("account", new[] { "city", "name" }, new[] { "Oslo", "Fabrikam" }, new[] { "city" })).BusinessEntities);
