@@ -361,6 +361,7 @@ namespace SyvoNia
             }
             catch
             {
+                throw;
             }
         }
 

@@ -47,6 +47,7 @@ namespace SyvoNia.Tests
             Guid task = crm.Create("task"), user = crm.Create("systemuser");
             SoltazoCRMFunctions.changeOwnerforaRecord(task.ToString(), user.ToString(), crm.Service);
             Assert.Equal(user.ToString(), crm.Value("task", task, "ownerid"));
+            Assert.ThrowsAny<Exception>(() => SoltazoCRMFunctions.changeOwnerforaRecord(Guid.NewGuid().ToString(), user.ToString(), crm.Service));
         }
 
         [Fact]
