@@ -92,6 +92,7 @@ namespace CrmStandIn
                     });
                     return new AssignResponse();
                 case SetStateDynamicEntityRequest r:
+                    if (r.Entity.Name == "activitypointer") throw new NotSupportedException("SetStateDynamicEntity on activitypointer");
                     SetState(Stored(r.Entity.Name, r.Entity.Id), r.State, r.Status);
                     return new SetStateDynamicEntityResponse();
                 case SetStateIncidentRequest r:

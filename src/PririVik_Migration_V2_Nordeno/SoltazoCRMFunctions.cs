@@ -772,7 +772,7 @@ QueryExpression query, CrmService oService, MetadataService oMetadata)
 
             if (activityId != "")
             {
-                setRecordStateinCRM("activitypointer", new Guid(activityId), "0", oService);
+                setRecordStateinCRM("serviceappointment", new Guid(activityId), "0", oService);
                 setRecordStateinCRM("incident", new Guid(incidentId), "0", oService);
             }
         }
