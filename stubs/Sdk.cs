@@ -72,14 +72,14 @@ namespace Microsoft.Crm.Sdk
         public CrmDateTime() { }
         public CrmDateTime(string value) { Value = value; }
 
-        // The user's date and time, worked out from Value.
+        // The user's date and time, worked out from Value as the server reads it, whatever the client's culture.
         public string date { get { return Format("d"); } }
         public string time { get { return Format("t"); } }
 
         private string Format(string format)
         {
             DateTime parsed;
-            return DateTime.TryParse(Value, out parsed) ? parsed.ToString(format, CultureInfo.InvariantCulture) : null;
+            return DateTime.TryParse(Value, CultureInfo.InvariantCulture, DateTimeStyles.None, out parsed) ? parsed.ToString(format, CultureInfo.InvariantCulture) : null;
         }
     }
 

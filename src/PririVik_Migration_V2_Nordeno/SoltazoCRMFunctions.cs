@@ -547,7 +547,7 @@ QueryExpression query, CrmService oService, MetadataService oMetadata)
         public static void cancelContract(string crmId, DateTime cancelTime, CrmService oService)
         {
             CancelContractRequest request = new CancelContractRequest();
-            request.CancelDate = new CrmDateTime(cancelTime.ToString());
+            request.CancelDate = new CrmDateTime(cancelTime.ToString("s"));
             request.ContractId = new Guid(crmId);
             request.Status = -1;
             oService.Execute(request);
@@ -580,7 +580,7 @@ QueryExpression query, CrmService oService, MetadataService oMetadata)
                 {
                     oppClose.competitorid = new Lookup("competitor", competitorId);
                 }
-                oppClose.actualend = new CrmDateTime(actualEndtime.ToString());
+                oppClose.actualend = new CrmDateTime(actualEndtime.ToString("s"));
 
                 //Set the State of the Opportunity close activity to Completed
                 OpportunityCloseStateInfo stateInfo = new OpportunityCloseStateInfo();
@@ -612,7 +612,7 @@ QueryExpression query, CrmService oService, MetadataService oMetadata)
                 quClose.subject = subject;
                 quClose.description = description;
                 quClose.quotenumber = quoteNumber;
-                quClose.actualend = new CrmDateTime(actualEndtime.ToString());
+                quClose.actualend = new CrmDateTime(actualEndtime.ToString("s"));
 
                 //Set the State of the Quote close activity to Completed
                 QuoteCloseStateInfo stateInfo = new QuoteCloseStateInfo();
@@ -645,7 +645,7 @@ QueryExpression query, CrmService oService, MetadataService oMetadata)
                 quClose.subject = subject;
                 quClose.description = description;
                 quClose.quotenumber = quoteNumber;
-                quClose.actualend = new CrmDateTime(actualEndtime.ToString());
+                quClose.actualend = new CrmDateTime(actualEndtime.ToString("s"));
 
                 //Set the State of the Quote close activity
                 QuoteCloseStateInfo stateInfo = new QuoteCloseStateInfo();
@@ -676,7 +676,7 @@ QueryExpression query, CrmService oService, MetadataService oMetadata)
             soClose.subject = subject;
             soClose.description = description;
             soClose.ordernumber = orderNumber;
-            soClose.actualend = new CrmDateTime(actualEndtime.ToString());
+            soClose.actualend = new CrmDateTime(actualEndtime.ToString("s"));
 
             //Set the State of the Order close activity to Canceled
             OrderCloseStateInfo stateInfo = new OrderCloseStateInfo();

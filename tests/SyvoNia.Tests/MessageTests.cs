@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using Microsoft.Crm.Sdk;
 using Microsoft.Crm.Sdk.Metadata;
@@ -121,12 +122,22 @@ namespace SyvoNia.Tests
 
             Assert.True(SoltazoCRMFunctions.lockInvoicePrice(invoice.ToString(), crm.Service));
             Assert.False(SoltazoCRMFunctions.lockInvoicePrice(Guid.NewGuid().ToString(), crm.Service));
-            SoltazoCRMFunctions.cancelContract(contract.ToString(), end, crm.Service);
-            DynamicEntity renewed = (DynamicEntity)SoltazoCRMFunctions.renewContract(contract.ToString(), false, crm.Service);
-            Assert.True(SoltazoCRMFunctions.WinOpportunity(opportunity.ToString(), "Won it", "Signed", 5000m, Guid.Empty, end, crm.Service));
-            Assert.True(SoltazoCRMFunctions.WinQuote(won.ToString(), "Q-1", "Quote won", "Accepted", end, crm.Service));
-            Assert.True(SoltazoCRMFunctions.closeQuote(closed.ToString(), "Q-2", "Quote lost", "Too dear", end, QuoteCloseState.Canceled, crm.Service));
-            SoltazoCRMFunctions.cancelOrder(order.ToString(), "O-1", "Order canceled", "No stock", end, crm.Service);
+            DynamicEntity renewed;
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // dates in a format other than ISO's
+            try
+            {
+                SoltazoCRMFunctions.cancelContract(contract.ToString(), end, crm.Service);
+                renewed = (DynamicEntity)SoltazoCRMFunctions.renewContract(contract.ToString(), false, crm.Service);
+                Assert.True(SoltazoCRMFunctions.WinOpportunity(opportunity.ToString(), "Won it", "Signed", 5000m, Guid.Empty, end, crm.Service));
+                Assert.True(SoltazoCRMFunctions.WinQuote(won.ToString(), "Q-1", "Quote won", "Accepted", end, crm.Service));
+                Assert.True(SoltazoCRMFunctions.closeQuote(closed.ToString(), "Q-2", "Quote lost", "Too dear", end, QuoteCloseState.Canceled, crm.Service));
+                SoltazoCRMFunctions.cancelOrder(order.ToString(), "O-1", "Order canceled", "No stock", end, crm.Service);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Assert.Equal("Yes", crm.Value("invoice", invoice, "ispricelocked"));
             Assert.Equal("Canceled", crm.Value("contract", contract, "statecode"));
@@ -136,7 +147,7 @@ namespace SyvoNia.Tests
             Assert.Equal(new[] { "Won", "Won", "Closed", "Canceled" }, new[] { crm.Value("opportunity", opportunity, "statecode"), crm.Value("quote", won, "statecode"),
                 crm.Value("quote", closed, "statecode"), crm.Value("salesorder", order, "statecode") });
             DynamicEntity close = Assert.Single(All("opportunityclose"));
-            Assert.Equal(new[] { "Won it", "Signed", "5000" }, new[] { "subject", "description", "actualrevenue" }.Select(p => CRMProperties.retrievePropertyValue(close.Properties[p])[2]));
+            Assert.Equal(new[] { "Won it", "Signed", "5000", "06/30/2026!12:00" }, new[] { "subject", "description", "actualrevenue", "actualend" }.Select(p => CRMProperties.retrievePropertyValue(close.Properties[p])[2]));
             Assert.Equal(new[] { "Quote lost", "Quote won" }, All("quoteclose").Select(q => ((StringProperty)q.Properties["subject"]).Value).OrderBy(s => s));
             Assert.Equal("No stock", ((StringProperty)Assert.Single(All("orderclose")).Properties["description"]).Value);
         }
