@@ -154,13 +154,13 @@ namespace SyvoNia
             req.Query = query;
             req.ReturnDynamicEntities = true;
             RetrieveMultipleResponse response = (RetrieveMultipleResponse)oService.Execute(req);
-            BusinessEntityCollection discoverysloutionshosts = response.BusinessEntityCollection;
+            BusinessEntityCollection entityCollection = response.BusinessEntityCollection;
 
-            int cntValCollection = discoverysloutionshosts.BusinessEntities.Count;
+            int cntValCollection = entityCollection.BusinessEntities.Count;
             for (int i = 0; i < cntValCollection; i++)
             {
-                DynamicEntity oDisHost = (DynamicEntity)discoverysloutionshosts.BusinessEntities[i];
-                KeyProperty crmId = (KeyProperty)CRMProperties.getDynamicEntityProperty(oDisHost, entityName + "id");
+                DynamicEntity oEntity = (DynamicEntity)entityCollection.BusinessEntities[i];
+                KeyProperty crmId = (KeyProperty)CRMProperties.getDynamicEntityProperty(oEntity, entityName + "id");
                 return crmId.Value.Value;
 
             }
@@ -190,12 +190,12 @@ namespace SyvoNia
             req.Query = query;
             req.ReturnDynamicEntities = true;
             RetrieveMultipleResponse response = (RetrieveMultipleResponse)oService.Execute(req);
-            BusinessEntityCollection discoverysloutionshosts = response.BusinessEntityCollection;
+            BusinessEntityCollection entityCollection = response.BusinessEntityCollection;
 
-            int cntValCollection = discoverysloutionshosts.BusinessEntities.Count;
+            int cntValCollection = entityCollection.BusinessEntities.Count;
             for (int i = 0; i < cntValCollection; i++)
             {
-                entityDataTable = prepareDataTablefromBEC(entityName, discoverysloutionshosts, entityDataTable, oMetadata);
+                entityDataTable = prepareDataTablefromBEC(entityName, entityCollection, entityDataTable, oMetadata);
                 break;
             }
             return entityDataTable;
@@ -840,30 +840,30 @@ QueryExpression query, CrmService oService, MetadataService oMetadata)
             DataTable entityDataTable = new DataTable(EntityName);
 
             // Create attributes to the datatable columns
-            DataTable dtEntityattribute1 = SoltazoMetadataFunctions.RetrieveEntityAttributes(EntityName, objMetaData);
+            DataTable dtEntityAttributes = SoltazoMetadataFunctions.RetrieveEntityAttributes(EntityName, objMetaData);
 
-            for (int iCount = 0; iCount < dtEntityattribute1.Rows.Count; iCount++)
+            for (int iCount = 0; iCount < dtEntityAttributes.Rows.Count; iCount++)
             {
                 // This column has to be added irrespective of an entity type 
-                entityDataTable.Columns.Add(dtEntityattribute1.Rows[iCount]["logical_name"].ToString());
+                entityDataTable.Columns.Add(dtEntityAttributes.Rows[iCount]["logical_name"].ToString());
 
                 // If the type is multi-select, create additional colum that will hold the text values
-                if (dtEntityattribute1.Rows[iCount]["type"].ToString().ToLower() == "multiselectpicklist")
+                if (dtEntityAttributes.Rows[iCount]["type"].ToString().ToLower() == "multiselectpicklist")
                 {
-                    entityDataTable.Columns.Add(dtEntityattribute1.Rows[iCount]["logical_name"].ToString() + "_text");
+                    entityDataTable.Columns.Add(dtEntityAttributes.Rows[iCount]["logical_name"].ToString() + "_text");
 
                     // The value column is only added when the entity has no attribute of that name
-                    DataRow[] existingRows = dtEntityattribute1.Select("logical_name = '" + dtEntityattribute1.Rows[iCount]["logical_name"].ToString() + "_value'");
+                    DataRow[] existingRows = dtEntityAttributes.Select("logical_name = '" + dtEntityAttributes.Rows[iCount]["logical_name"].ToString() + "_value'");
                     if (existingRows.Length == 0)
                     {
-                        entityDataTable.Columns.Add(dtEntityattribute1.Rows[iCount]["logical_name"].ToString() + "_value");
+                        entityDataTable.Columns.Add(dtEntityAttributes.Rows[iCount]["logical_name"].ToString() + "_value");
                     }
                 }
                 // A lookup gets two additional columns for the text and the value that the crm id represents
-                if (dtEntityattribute1.Rows[iCount]["type"].ToString().ToLower() == "lookup" || dtEntityattribute1.Rows[iCount]["type"].ToString().ToLower() == "customer")
+                if (dtEntityAttributes.Rows[iCount]["type"].ToString().ToLower() == "lookup" || dtEntityAttributes.Rows[iCount]["type"].ToString().ToLower() == "customer")
                 {
-                    entityDataTable.Columns.Add(dtEntityattribute1.Rows[iCount]["logical_name"].ToString() + "_name");
-                    entityDataTable.Columns.Add(dtEntityattribute1.Rows[iCount]["logical_name"].ToString() + "_type");
+                    entityDataTable.Columns.Add(dtEntityAttributes.Rows[iCount]["logical_name"].ToString() + "_name");
+                    entityDataTable.Columns.Add(dtEntityAttributes.Rows[iCount]["logical_name"].ToString() + "_type");
                 }
             }
             return entityDataTable;
