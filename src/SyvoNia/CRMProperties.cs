@@ -256,7 +256,7 @@ namespace SyvoNia
             CrmFloatProperty propFloat = new CrmFloatProperty();
             propFloat.Name = name;
             propFloat.Value = new CrmFloat();
-            propFloat.Value.Value = (double)(Convert.ToSingle(value));            
+            propFloat.Value.Value = Convert.ToSingle(value);            
             return propFloat;
         }
 
@@ -305,8 +305,7 @@ namespace SyvoNia
                 create.Target = target;
 
                 //Get the response.
-                CreateResponse response = new CreateResponse();
-                response = (CreateResponse)service.Execute(create);
+                CreateResponse response = (CreateResponse)service.Execute(create);
                 entityId = response.id;
             }
 
@@ -512,7 +511,7 @@ namespace SyvoNia
                         row[pName] = pStr.Value.Value.ToString();
                         if (pStr.Value.name != null)
                         {
-                            row[pName + "_name"] = pStr.Value.name.ToString();
+                            row[pName + "_name"] = pStr.Value.name;
                         }
                     }
                 }
@@ -810,8 +809,7 @@ namespace SyvoNia
             }
             else
             {
-                Property p = null;
-                return p;
+                return null;
             }
         }
 

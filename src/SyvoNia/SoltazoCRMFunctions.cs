@@ -35,8 +35,7 @@ namespace SyvoNia
                 CreateRequest create = new CreateRequest();
                 create.Target = target;
 
-                CreateResponse createresponse = new CreateResponse();
-                createresponse = (CreateResponse)oService.Execute(create);
+                CreateResponse createresponse = (CreateResponse)oService.Execute(create);
 
                 CreatedGuid = createresponse.id;
             }
@@ -288,7 +287,7 @@ namespace SyvoNia
 
             RetrieveMultipleResponse result = (RetrieveMultipleResponse)oService.Execute(request);
 
-            return (result);
+            return result;
         }
 
 
@@ -411,8 +410,7 @@ namespace SyvoNia
             // Execute the request
             ResolveEmailAddressResponse response = (ResolveEmailAddressResponse)
                 oService.Execute(resolveEmailAddress);
-            Microsoft.Crm.Sdk.DynamicEntity[] Entities = response.Entities;
-            return Entities;
+            return response.Entities;
         }
 
         public static DataTable getMembersofTeam(string teamId, CrmService oService, MetadataService oMetaData)
@@ -469,8 +467,7 @@ namespace SyvoNia
             // Execute the request.
             RetrieveUserPrivilegesResponse response = 
                 (RetrieveUserPrivilegesResponse) oService.Execute(userPriv);
-            Microsoft.Crm.Sdk.RolePrivilege[] RetPriv= response.RolePrivileges;
-            return RetPriv;
+            return response.RolePrivileges;
         }
 
         public static Microsoft.Crm.Sdk.BusinessEntity getUserSettingsforUser(string userId, CrmService oService)
@@ -487,8 +484,7 @@ namespace SyvoNia
             RetrieveUserSettingsSystemUserResponse response =
                 (RetrieveUserSettingsSystemUserResponse)
                 oService.Execute(request);
-            Microsoft.Crm.Sdk.BusinessEntity retType = response.BusinessEntity;
-            return retType;
+            return response.BusinessEntity;
         }
 
         public static DataTable targetRollupDynamic(string entityId, string entityName, string QueryEntity,
@@ -895,7 +891,7 @@ QueryExpression query, CrmService oService, MetadataService oMetadata)
                     }
                     catch (Exception ex)
                     {
-                        SoltazoFileOperations.WriteErrorLog(Application.StartupPath, "Error in Getting properties for " + entityName, ex.Message + ":" + DateTime.Now.ToString()); ;
+                        SoltazoFileOperations.WriteErrorLog(Application.StartupPath, "Error in Getting properties for " + entityName, ex.Message + ":" + DateTime.Now.ToString());
                     }
                 }
 
